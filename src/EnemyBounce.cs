@@ -15,13 +15,21 @@ public class EnemyBounce : MonoBehaviour
             // Non-strict enemies bounce the player on any touch; strict ones only while it is
             // dashing.
             if (!isStrict) {
-                other.GetComponent<PlayerMovement>().enemyHit();
+                bouncePlayer(other.GetComponent<PlayerMovement>());
                 return;
             }
 
             if (other.GetComponent<PlayerMovement>().inDash) {
-                other.GetComponent<PlayerMovement>().enemyHit();
+                bouncePlayer(other.GetComponent<PlayerMovement>());
             }
+        }
+    }
+
+    // Bounces the player and lets the visual effects show the impact and hit pause.
+    private void bouncePlayer(PlayerMovement player) {
+        player.enemyHit();
+        if (VFXManager.Instance != null) {
+            VFXManager.Instance.NotifyEnemyBounce(transform.position, player.transform.position);
         }
     }
 }
