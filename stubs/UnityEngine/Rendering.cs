@@ -106,7 +106,7 @@ namespace UnityEngine.Rendering
 {
     public class Volume : MonoBehaviour
     {
-        public VolumeProfile profile = new VolumeProfile();
+        public VolumeProfile profile { get; set; } = new VolumeProfile();
     }
 
     public class VolumeProfile
