@@ -55,7 +55,6 @@ namespace UnityEngine
             Host.objects.Where(go => go.activeInHierarchy).SelectMany(go => go.components)
                 .Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
 
-        public override string ToString() => name;
     }
 #pragma warning restore CS0660, CS0661
 

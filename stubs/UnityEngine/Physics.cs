@@ -52,8 +52,6 @@ namespace UnityEngine
     public struct RaycastHit2D
     {
         public Collider2D collider;
-        public Vector2 point;
-        public float distance;
     }
 
     public static class Physics2D
@@ -81,7 +79,7 @@ namespace UnityEngine
                     || !Slab(origin.y, direction.y, b.min.y, b.max.y, ref enter, ref exit)
                     || enter >= nearest) continue;
                 nearest = enter;
-                best = new RaycastHit2D { collider = c, point = origin + direction * enter, distance = enter };
+                best = new RaycastHit2D { collider = c };
             }
             return best;
         }
