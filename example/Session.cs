@@ -118,7 +118,7 @@ public static class Session
         VFXManager vfx = VFXManager.Instance;
         if (vfx != null)
             status += F(" | bands {0:0.00} {1:0.00} {2:0.00} {3:0.00} beat {4}", vfx.bandSubBass, vfx.bandBass, vfx.bandMid, vfx.bandHigh, vfx.kickBeatThisFrame);
-        if (Host.drawn.Count > 0) status += " | gui " + Host.drawn[0];
+        if (Host.drawn.Count > 0) status += " | gui " + string.Join(", ", Host.drawn);
         return status;
     }
 
