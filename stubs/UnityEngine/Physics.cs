@@ -111,7 +111,6 @@ namespace UnityEngine
                         PushOut(body, own.bounds, solid.bounds);
 
             HashSet<(Collider2D, Collider2D)> now = new HashSet<(Collider2D, Collider2D)>();
-            colliders = Colliders();
             foreach (Collider2D trigger in colliders.Where(c => c.isTrigger))
                 foreach (Collider2D other in colliders)
                 {
