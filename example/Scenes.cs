@@ -217,13 +217,12 @@ public static class Scenes
     private static void MenuButton<T>(string name, GameObject parent, object action) where T : MonoBehaviour
     {
         T manager = Add<T>(Child(name, parent), ("buttonType", action));
-        manager.gameObject.AddComponent<UIButtonSounds>();
         Button(manager.gameObject, (UnityAction)Delegate.CreateDelegate(typeof(UnityAction), manager, "ButtonClicked"));
     }
 
     private static void Button(GameObject go, UnityAction action)
     {
-        if (go.GetComponent<UIButtonSounds>() == null) go.AddComponent<UIButtonSounds>();
+        go.AddComponent<UIButtonSounds>();
         go.AddComponent<Button>().onClick.AddListener(action);
     }
 

@@ -41,7 +41,7 @@ namespace UnityEngine
             copy.transform.position = position;
             copy.transform.rotation = rotation;
             Host.Awaken(copy);
-            return original is Component oc ? (T)(Object)copy.components[copy.Source(oc)] : (T)(Object)copy;
+            return original is Component oc ? (T)(Object)copy.components[oc.gameObject.components.IndexOf(oc)] : (T)(Object)copy;
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
@@ -115,8 +115,6 @@ namespace UnityEngine
         }
 
         public static GameObject Find(string name) => Host.objects.FirstOrDefault(go => go.name == name && go.activeInHierarchy);
-
-        internal int Source(Component original) => original.gameObject.components.IndexOf(original);
     }
 
     public class Component : Object
