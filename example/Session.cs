@@ -94,8 +94,9 @@ public static class Session
             if (movement != null)
                 status += " mode " + movement.currentState + " grounded " + movement.isGrounded() + " dead " + Field(movement, "playerDead");
         }
-        foreach (string text in new[] { "ScoreText", "HighScoreText" })
-            if (GameObject.Find(text) != null) status += " | " + GameObject.Find(text).GetComponent<TextMeshProUGUI>().text;
+        foreach (string text in new[] { "ScoreText", "HighScoreText", "DeadScoreText", "DeadHighScoreText" })
+            if (GameObject.Find(text) != null)
+                status += (text.StartsWith("Dead") ? " | dead screen " : " | ") + GameObject.Find(text).GetComponent<TextMeshProUGUI>().text;
         LevelGen levelGen = UnityEngine.Object.FindObjectOfType<LevelGen>();
         if (levelGen != null) status += " | difficulty " + levelGen.getDifficulty() + " tiles " + ((ICollection)Field(levelGen, "lastInstances")).Count;
         if (Camera.main != null)

@@ -7,12 +7,13 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Each test starts from a fresh world in the example's main menu and plays it with typed commands.
+/// Each test starts from empty prefs and a fresh world in the example's main menu and plays it with typed commands.
 /// </summary>
 public abstract class GameTest
 {
     protected GameTest()
     {
+        PlayerPrefs.DeleteAll();
         Session.Start();
     }
 
