@@ -29,9 +29,9 @@ public class DeadScreenManager : MonoBehaviour
 
     private void Awake()
     {
-        // Needs an active object named exactly LevelMusicManager with AudioDynamicLevel in the
-        // scene.
-        audioDynamicLevelManager = GameObject.Find("LevelMusicManager").GetComponent<AudioDynamicLevel>();
+        // The kept music manager, not a reloaded scene's duplicate that destroys itself. Before any
+        // has woken, the active object named exactly LevelMusicManager is the one that will be kept.
+        audioDynamicLevelManager = AudioDynamicLevel._ != null ? AudioDynamicLevel._ : GameObject.Find("LevelMusicManager").GetComponent<AudioDynamicLevel>();
         ScoreScript = GetComponent<ScoreScript>();
 
         // A second instance logs an error but stays alive; the first one keeps handling calls.

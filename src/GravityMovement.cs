@@ -22,6 +22,7 @@ public class GravityMovement : MonoBehaviour
     private bool lastHeld;
     
     private IA_Player inputActions;
+    private System.Action<InputAction.CallbackContext> oneBtnPerformed;
     private TrailRenderer trail;
     
     // Start is called before the first frame update
@@ -49,10 +50,13 @@ public class GravityMovement : MonoBehaviour
     private void OnEnable() {
         inputActions.PlayerMap.Enable();
         // Each press toggles flapHeld, which flips the sign of gravity.
-        inputActions.PlayerMap.OneBtn.performed += ctx => { flapHeld = !flapHeld; }; 
+        inputActions.PlayerMap.OneBtn.performed += oneBtnPerformed = ctx => { flapHeld = !flapHeld; }; 
     }
 
-    private void OnDisable() => inputActions.PlayerMap.Disable();
+    private void OnDisable() {
+        inputActions.PlayerMap.Disable();
+        inputActions.PlayerMap.OneBtn.performed -= oneBtnPerformed;
+    }
 
     private void Awake() {
         trail = GetComponent<TrailRenderer>();

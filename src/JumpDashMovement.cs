@@ -30,6 +30,7 @@ public class JumpDashMovement : MonoBehaviour
     private Coroutine _dashCoroutine;
     private Coroutine _dashUnlockCoroutine;
     private IA_Player inputActions;
+    private System.Action<InputAction.CallbackContext> oneBtnPerformed;
     private TrailRenderer trail;
 
     // Start is called before the first frame update
@@ -56,10 +57,13 @@ public class JumpDashMovement : MonoBehaviour
     private void OnEnable() {
         inputActions.PlayerMap.Enable();
         // Every press goes to jumpInput, which jumps or dashes.
-        inputActions.PlayerMap.OneBtn.performed += ctx => { jumpInput(); }; 
+        inputActions.PlayerMap.OneBtn.performed += oneBtnPerformed = ctx => { jumpInput(); }; 
     }
 
-    private void OnDisable() => inputActions.PlayerMap.Disable();
+    private void OnDisable() {
+        inputActions.PlayerMap.Disable();
+        inputActions.PlayerMap.OneBtn.performed -= oneBtnPerformed;
+    }
 
     private void Awake() {
         trail = GetComponent<TrailRenderer>();

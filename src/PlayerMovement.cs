@@ -43,6 +43,7 @@ public class PlayerMovement : MonoBehaviour
     
     //Input Setup
     private IA_Player inputActions;
+    private System.Action<InputAction.CallbackContext> oneBtnPerformed;
     private TrailRenderer trail;
     
     public EplayerMovementState currentState = EplayerMovementState.JumpDash;
@@ -55,16 +56,18 @@ public class PlayerMovement : MonoBehaviour
     private float originalTrailTime = 1.0f;
     
     /// <summary>
-    /// Back to x = -10 in JumpDash mode. The mode's Init runs on the next FixedUpdate, when the
-    /// state change is seen.
+    /// Back to x = -10 in JumpDash mode, alive. InitJumpDash runs at once, since a player already
+    /// in JumpDash shows FixedUpdate no state change.
     /// </summary>
     public void Reset() {
         StartCoroutine(TeleportRoutine(new Vector2(-10, 0)));
         updateState(EplayerMovementState.JumpDash);
+        InitJumpDash();
+        playerDead = false;
         playerSprite.enabled = true;
-        // PlayerDied set the trail time to infinity; this restores the value saved in Start.
+        // PlayerDied set the trail time to infinity and disabled the trail; this restores both.
         trail.time = originalTrailTime;
-        trail.enabled = false;
+        trail.enabled = true;
         vfxObj.SetActive(true);
     }
 
@@ -86,7 +89,7 @@ public class PlayerMovement : MonoBehaviour
 
     private void OnEnable() {
         inputActions.PlayerMap.Enable();
-        inputActions.PlayerMap.OneBtn.performed += ctx => {
+        inputActions.PlayerMap.OneBtn.performed += oneBtnPerformed = ctx => {
             // Every press flips flapHeld, so in Gravity and ZipZap each tap reverses vertical
             // direction. In JumpDash the press also jumps or dashes.
             flapHeld = !flapHeld; 
@@ -97,7 +100,11 @@ public class PlayerMovement : MonoBehaviour
         }; 
     }
     
-    private void OnDisable() => inputActions.PlayerMap.Disable();
+    // The handler goes with the enable, so a re-enabled player has one, not two.
+    private void OnDisable() {
+        inputActions.PlayerMap.Disable();
+        inputActions.PlayerMap.OneBtn.performed -= oneBtnPerformed;
+    }
 
     private void Awake() {
         trail = GetComponent<TrailRenderer>();

@@ -98,8 +98,13 @@ public class UIAudioManager : MonoBehaviour
     public void SetMasterVolume(float volume)
     {
         masterVolume = Mathf.Clamp01(volume);
-        // Moving the slider above zero counts as unmuting; the toggle itself is not updated here.
-        if (volume > 0f && isMuted) isMuted = false;
+        // Moving the slider above zero counts as unmuting; the toggle shows it without firing its
+        // handler, so the next press mutes the level just chosen.
+        if (volume > 0f && isMuted)
+        {
+            isMuted = false;
+            if (muteToggle != null) muteToggle.SetValueWithoutNotify(true);
+        }
     }
 
     public float GetMasterVolume()

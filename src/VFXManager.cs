@@ -364,6 +364,7 @@ public class VFXManager : MonoBehaviour
         cameraSeed = UnityEngine.Random.Range(10f, 1000f);
         firstLateUpdate = true;
         WarnIfSpritesMissing();
+        CreateFallbackAssets();
         BuildBackground();
 
         StopAllRigs();
@@ -1157,10 +1158,10 @@ public class VFXManager : MonoBehaviour
         if (scoreMilestones != null && nextMilestoneIndex < scoreMilestones.Length)
         {
             int threshold = scoreMilestones[nextMilestoneIndex];
-            // Both conditions are needed so that the crossing fires only on the frame it happens.
-            // A score already above the threshold when the bindings were made is skipped by the
-            // index setup in EnsureScoreBindings.
-            if (current >= threshold && lastScoreSeen < threshold)
+            // The index alone keeps each threshold to one firing, so one passed in the same frame
+            // as the last still fires on the next. A score already above the threshold when the
+            // bindings were made is skipped by the index setup in EnsureScoreBindings.
+            if (current >= threshold)
             {
                 TriggerScoreMilestone();
                 nextMilestoneIndex++;
@@ -1180,11 +1181,8 @@ public class VFXManager : MonoBehaviour
             {
                 try
                 {
-                    // The lerp starts from the text's current colour, which was itself set by the
-                    // previous frame's lerp. This compounds toward the current colour and never
-                    // restores scoreTextBaseColor.
-                    Color current2 = (Color)scoreTextColorProp.GetValue(scoreTextComponent);
-                    Color flashed = Color.Lerp(scoreMilestoneFlashColor, current2, n);
+                    // The flash blends back to scoreTextBaseColor, which it reaches at n = 1.
+                    Color flashed = Color.Lerp(scoreMilestoneFlashColor, scoreTextBaseColor, n);
                     scoreTextColorProp.SetValue(scoreTextComponent, flashed);
                 }
                 catch { }
@@ -1444,6 +1442,40 @@ public class VFXManager : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// The procedural sprites and material that the Effective getters fall back to: white shapes on
+    /// a 64 px texture, alpha by shape, drawn with the default sprite shader.
+    /// </summary>
+    private void CreateFallbackAssets()
+    {
+        fallbackSquareSprite = FallbackSprite("Square", (x, y) => 1f);
+        fallbackRadialSprite = FallbackSprite("Radial", (x, y) => 1f - Mathf.Sqrt(x * x + y * y));
+        fallbackRingSprite = FallbackSprite("Ring", (x, y) => 1f - Mathf.Abs(Mathf.Sqrt(x * x + y * y) - 0.8f) * 8f);
+        fallbackSoftSquareSprite = FallbackSprite("SoftSquare", (x, y) => (1f - Mathf.Max(x, y)) * 4f);
+        fallbackSoftHexSprite = FallbackSprite("SoftHex", (x, y) => (1f - Mathf.Max(x * 0.866f + y * 0.5f, y)) * 4f);
+        fallbackSpriteMaterial = new Material(Shader.Find("Sprites/Default"));
+    }
+
+    // x and y run from 0 at the centre to 1 at the edges.
+    private static Sprite FallbackSprite(string name, Func<float, float, float> alpha)
+    {
+        const int size = 64;
+        Texture2D texture = new Texture2D(size, size);
+        for (int py = 0; py < size; py++)
+        {
+            for (int px = 0; px < size; px++)
+            {
+                float x = Mathf.Abs((px + 0.5f) / size * 2f - 1f);
+                float y = Mathf.Abs((py + 0.5f) / size * 2f - 1f);
+                texture.SetPixel(px, py, new Color(1f, 1f, 1f, Mathf.Clamp01(alpha(x, y))));
+            }
+        }
+        texture.Apply();
+        Sprite sprite = Sprite.Create(texture, new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f), size);
+        sprite.name = "VFXManager_Fallback" + name;
+        return sprite;
+    }
+
     private Sprite EffectiveSquare() { return squareSprite != null ? squareSprite : fallbackSquareSprite; }
     private Sprite EffectiveRadial() { return radialSprite != null ? radialSprite : fallbackRadialSprite; }
     private Sprite EffectiveRing() { return ringSprite != null ? ringSprite : fallbackRingSprite; }
@@ -1510,10 +1542,10 @@ public class VFXManager : MonoBehaviour
                 SpriteRenderer sr = go.AddComponent<SpriteRenderer>();
                 sr.sprite = wantedSprite;
                 sr.sharedMaterial = EffectiveBgNodeMaterial();
-                // Sorting orders start at -900 and fall by 30 per layer and 1 per node. Later
-                // layers (near, by default order) draw behind earlier ones unless depth sorting
-                // overrides this. A layer over 30 nodes overlaps the next layer's range.
-                sr.sortingOrder = -900 - layerIndex * 30 - i;
+                // Sorting orders start at -900, rise by 30 per layer and fall by 1 per node. Later
+                // layers (near, by default order) draw in front of earlier ones. A layer over 30
+                // nodes overlaps the previous layer's range.
+                sr.sortingOrder = -900 + layerIndex * 30 - i;
                 sr.enabled = false;
                 sr.color = new Color(0f, 0f, 0f, 0f);
 

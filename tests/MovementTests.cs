@@ -139,6 +139,12 @@ public class MovementTests : GameTest
         Host.Run(0.2f);
         Assert.Equal(1f, Time.timeScale);
         Assert.Equal(3f, Body.gravityScale);
+
+        Player.PlayerDied();
+        Player.Reset();
+        Host.Run(0.2f);
+        Assert.Equal(RigidbodyType2D.Dynamic, Body.bodyType);
+        Assert.Equal(7f, Body.linearVelocityX);
     }
 
     [Fact]

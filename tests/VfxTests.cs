@@ -8,7 +8,9 @@ public class VfxTests : GameTest
 {
     private static VFXManager Vfx => VFXManager.Instance;
 
-    private static int BackgroundNodes => Object.FindObjectsOfType<SpriteRenderer>().Count(r => r.name.StartsWith("BG_L") && r.enabled);
+    private static SpriteRenderer[] Background => Object.FindObjectsOfType<SpriteRenderer>().Where(r => r.name.StartsWith("BG_L") && r.enabled).ToArray();
+
+    private static int BackgroundNodes => Background.Length;
 
     private static T Post<T>() => Find<Volume>("PostVolume").profile.components.OfType<T>().First();
 
@@ -22,10 +24,12 @@ public class VfxTests : GameTest
         Assert.Same(Vfx.playerJumpDashSprite, Find<SpriteRenderer>("Player").sprite);
         Assert.Equal(0f, Player.transform.rotation.zAngle);
 
+        Vfx.radialSprite = null;
         Player.updateState(EplayerMovementState.Gravity);
         Host.Run(1.5f);
         Assert.Equal(Vfx.gravityBackground.ToString(), Camera.main.backgroundColor.ToString());
         Assert.Equal(66, BackgroundNodes);
+        Assert.All(Background, r => Assert.True(r.sprite != null && r.sharedMaterial != null));
         Assert.True(Vfx.gravityRig.continuous.isPlaying);
         Assert.False(Vfx.jumpDashRig.continuous.isPlaying);
         Assert.Same(Vfx.playerGravitySprite, Find<SpriteRenderer>("Player").sprite);
@@ -91,12 +95,15 @@ public class VfxTests : GameTest
     [Fact]
     public void ScoreMilestonesPopOnceEachAndTheComboShowsFromTheSecond()
     {
+        PlayerPrefs.SetInt("Score", 1000);
         Do("click Play", "wait 0.5");
         Transform score = GameObject.Find("ScoreText").transform;
         Player.transform.position = new Vector3(101f, 0f, 0f);
         Host.Run(0.2f);
         Assert.True(score.localScale.x > 1.2f);
         Assert.Null(GameObject.Find("VFXManager_ComboStreakLabel"));
+        Host.Run(0.4f);
+        Assert.Equal(Color.white.ToString(), Find<TextMeshProUGUI>("ScoreText").color.ToString());
 
         Player.transform.position = new Vector3(251f, 0f, 0f);
         Host.Run(0.2f);

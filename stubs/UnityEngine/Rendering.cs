@@ -16,10 +16,42 @@ namespace UnityEngine
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.gameObject.tag == "MainCamera");
     }
 
-    /// <summary>A blank placeholder image.</summary>
-    public class Sprite : Object { }
+    /// <summary>A blank placeholder image, or one cut from a texture.</summary>
+    public class Sprite : Object
+    {
+        internal Texture2D texture;
 
-    public class Material : Object { }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture };
+    }
+
+    /// <summary>Pixels kept in memory; Apply has no graphics card to upload them to.</summary>
+    public class Texture2D : Object
+    {
+        private readonly int width;
+        internal readonly Color[] pixels;
+
+        public Texture2D(int width, int height)
+        {
+            this.width = width;
+            pixels = new Color[width * height];
+        }
+
+        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
+
+        public void Apply() { }
+    }
+
+    public class Shader : Object
+    {
+        public static Shader Find(string name) => new Shader { name = name };
+    }
+
+    public class Material : Object
+    {
+        internal Shader shader;
+
+        public Material(Shader shader) { this.shader = shader; }
+    }
 
     public class SpriteRenderer : Behaviour
     {

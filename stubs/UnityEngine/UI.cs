@@ -87,6 +87,8 @@ namespace UnityEngine.UI
                 onValueChanged.Invoke(value);
             }
         }
+
+        public void SetValueWithoutNotify(bool value) => on = value;
     }
 }
 
