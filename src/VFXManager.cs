@@ -1022,7 +1022,7 @@ public class VFXManager : MonoBehaviour
             if (vc == null) continue;
             // Matched on the short type name only, so any type with the same name in another
             // namespace also binds.
-            string tn = ((MemberInfo)vc.GetType()).Name;
+            string tn = vc.GetType().Name;
             if (tn == "ChromaticAberration")
             {
                 caIntensity = BindFloatParam(vc, "intensity");
@@ -1072,27 +1072,27 @@ public class VFXManager : MonoBehaviour
     {
         if (scoreCacheFailed || scoreScript != null) return;
 
-        Type sscriptType = null;
+        Type scoreScriptType = null;
         // Scans every MonoBehaviour in the scene. This runs only until the first success or
         // failure, because of the early return above.
         UnityEngine.Object[] all = UnityEngine.Object.FindObjectsOfType(typeof(MonoBehaviour));
         for (int i = 0; i < all.Length; i++)
         {
             if (all[i] == null) continue;
-            if (((MemberInfo)all[i].GetType()).Name == "ScoreScript")
+            if (all[i].GetType().Name == "ScoreScript")
             {
                 scoreScript = all[i];
-                sscriptType = all[i].GetType();
+                scoreScriptType = all[i].GetType();
                 break;
             }
         }
-        if (scoreScript == null || sscriptType == null) { scoreCacheFailed = true; return; }
-        scoreGetScoresMethod = sscriptType.GetMethod("getScores", BindingFlags.Public | BindingFlags.Instance);
+        if (scoreScript == null || scoreScriptType == null) { scoreCacheFailed = true; return; }
+        scoreGetScoresMethod = scoreScriptType.GetMethod("getScores", BindingFlags.Public | BindingFlags.Instance);
         if (scoreGetScoresMethod == null) { scoreCacheFailed = true; return; }
 
         // Reads the private field "scoreText". If the field is missing, the score still drives
         // milestones but no pop or flash is drawn.
-        FieldInfo textField = sscriptType.GetField("scoreText", BindingFlags.Instance | BindingFlags.NonPublic);
+        FieldInfo textField = scoreScriptType.GetField("scoreText", BindingFlags.Instance | BindingFlags.NonPublic);
         if (textField != null)
         {
             scoreTextComponent = textField.GetValue(scoreScript) as Component;
