@@ -254,13 +254,4 @@ namespace UnityEngine
         public int order;
         public DefaultExecutionOrder(int order) { this.order = order; }
     }
-
-    // Only named by a using directive in src/.
-    public class GraphicsBuffer { }
-}
-
-namespace UnityEngine.Serialization
-{
-    [AttributeUsage(AttributeTargets.Field)]
-    public class FormerlySerializedAsAttribute : Attribute { public FormerlySerializedAsAttribute(string oldName) { } }
 }
