@@ -116,8 +116,7 @@ public class PlayerMovement : MonoBehaviour
         // already ran.
         lastState = currentState;
         
-        GameObject fac = GameObject.Find("LevelGenManager");
-        levelGenScript = fac.GetComponent<LevelGen>();
+        levelGenScript = GameObject.Find("LevelGenManager").GetComponent<LevelGen>();
         
         vfxObj = GameObject.Find("VFXManager_Particles");
         

@@ -12,8 +12,7 @@ public class SwitchGate : MonoBehaviour
     public float SpawnOffset;
 
     private void Awake() {
-        GameObject fac = GameObject.Find("LevelGenManager");
-        levelGenScript = fac.GetComponent<LevelGen>();
+        levelGenScript = GameObject.Find("LevelGenManager").GetComponent<LevelGen>();
     }
 
     private void OnTriggerEnter2D(Collider2D other) {
