@@ -59,13 +59,13 @@ public class CamFollowScript : MonoBehaviour
     {
         following = newState;
         // Each call starts a new offset ramp; earlier ones are not stopped.
-        _yStartAdjust = StartCoroutine(DashCoroutine());
+        _yStartAdjust = StartCoroutine(YStartAdjustCoroutine());
     }
 
     /// <summary>
     /// Ramps yOffset from its current value to zero over one second in fixed steps.
     /// </summary>
-    public IEnumerator DashCoroutine()
+    public IEnumerator YStartAdjustCoroutine()
     {
         float elapsed = 0f;
         float oldY = yOffset;
