@@ -365,10 +365,10 @@ public class PlayerMovement : MonoBehaviour
     private void checkForDifficultyIncrease() {
         // One difficulty level per 100 units of x, clamped to 1..10 and only ever raised. For
         // example, x = 350 gives 3. Negative x counts as 0.
-        int xPos = Mathf.FloorToInt(Mathf.Clamp(transform.position.x,0,Mathf.Infinity) / 100);
-        if (xPos > levelGenScript.getDifficulty()) {
-            levelGenScript.setDifficulty(Mathf.Clamp(xPos,1,10));
-            Debug.Log("NewDifficulty: " + xPos);
+        int xDifficulty = Mathf.FloorToInt(Mathf.Clamp(transform.position.x,0,Mathf.Infinity) / 100);
+        if (xDifficulty > levelGenScript.getDifficulty()) {
+            levelGenScript.setDifficulty(Mathf.Clamp(xDifficulty,1,10));
+            Debug.Log("NewDifficulty: " + xDifficulty);
         }
     }
 }
