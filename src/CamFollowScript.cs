@@ -45,7 +45,7 @@ public class CamFollowScript : MonoBehaviour
         }
 
         float targetX = followTarget.transform.position.x + xOffset;
-        float targetY = followTarget.transform.position.y + yOffset; ;
+        float targetY = followTarget.transform.position.y + yOffset;
         // Frame-rate dependent smoothing; at 60 fps it moves about a third of the way each frame.
         float smoothedX = Mathf.Lerp(transform.position.x, targetX, Time.deltaTime * 20f);
         float smoothedY = Mathf.Lerp(transform.position.y, targetY, Time.deltaTime * 20f);

@@ -196,7 +196,7 @@ public class PlayerMovement : MonoBehaviour
     void InitJumpDash() {
         rb.bodyType     = RigidbodyType2D.Dynamic;
         // Also overrides a negative gravityScale left over from Gravity mode.
-        rb.gravityScale = 3f;;
+        rb.gravityScale = 3f;
         forwardSpeed    = 7f;
         jumpSpeed = 10;
         dashSpeed = 15;
